@@ -597,9 +597,9 @@ public sealed class MainViewModel : ObservableObject
                 mode: UpdateMode.Fast,
                 progress: progress,
                 ct: _updateCts.Token,
-                getLimitBytesPerSecond: () => SelectedLimitBytesPerSecond,
+                maxBytesPerSecondProvider: () => SelectedLimitBytesPerSecond,
                 pauseToken: _pauseSource.Token,
-                postAction: SelfUpdatePostAction.LaunchClientViaPatcher);
+                selfUpdatePostAction: SelfUpdatePostAction.LaunchClientViaPatcher);
 
             // An unreachable server does not stop Play: the update is skipped, the status shows
             // offline, and execution falls through to launching the game with the installed files.
@@ -756,9 +756,9 @@ public sealed class MainViewModel : ObservableObject
                 mode: UpdateMode.Full,
                 progress: progress,
                 ct: _updateCts.Token,
-                getLimitBytesPerSecond: () => SelectedLimitBytesPerSecond,
+                maxBytesPerSecondProvider: () => SelectedLimitBytesPerSecond,
                 pauseToken: _pauseSource.Token,
-                postAction: SelfUpdatePostAction.RestartPatcher);
+                selfUpdatePostAction: SelfUpdatePostAction.RestartPatcher);
 
             // Unlike Play, Verify cannot do anything useful offline, so it warns and returns
             // without launching anything.
