@@ -58,7 +58,7 @@ public sealed class DownloadService
 
         var buffer = new byte[81920];
         // The limit is enforced over windows of about a second, restarted when the limit changes
-        // or after a pause, so time spent paused is never made up with a burst.
+        // or the window is over, so time spent paused is never made up with a burst.
         var window = Stopwatch.StartNew();
         var windowBytes = 0L;
         var windowLimit = 0L;
