@@ -65,7 +65,7 @@ public sealed class DownloadService
         while (true)
         {
             await pauseToken.WaitWhilePausedAsync(ct).ConfigureAwait(false);
-            var limit = Math.Max(0L, maxBytesPerSecondProvider?.Invoke() ?? 0L);
+            var limit = maxBytesPerSecondProvider?.Invoke() ?? 0L;
             if (limit != windowLimit || window.Elapsed > TimeSpan.FromSeconds(1))
             {
                 windowLimit = limit;
