@@ -46,8 +46,8 @@ public sealed class UpdaterEngine
         PauseToken pauseToken = default,
         SelfUpdatePostAction selfUpdatePostAction = SelfUpdatePostAction.RestartPatcher)
     {
-        // A failed manifest fetch is reported through the outcome, not thrown. Later failures such
-        // as cancellation, hash mismatch or IO errors do propagate.
+        // A failed manifest fetch is reported through the outcome, not thrown. Cancellation, and
+        // later failures such as hash mismatch or IO errors, do propagate.
         var outcome = new UpdateOutcome();
 
         PatchManifest manifest;
@@ -58,7 +58,7 @@ public sealed class UpdaterEngine
             outcome.Manifest = manifest;
             outcome.ServerReachable = true;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             outcome.ServerReachable = false;
             outcome.Error = ex.Message;
@@ -233,7 +233,8 @@ public sealed class UpdaterEngine
                 var downloadUrl = BuildDownloadUrl(manifest, f, downloadAttempt);
                 // Reset on every attempt, so each download's resume offset is counted once.
                 var startingOffsetResolved = 0;
-                var progressCallback = new Progress<long>(delta =>
+                // Runs on the download's own thread, in order, so the counters see every chunk once.
+                var progressCallback = new InlineProgress<long>(delta =>
                 {
                     fileBytesDone += delta;
                     bytesDoneTotal += delta;
@@ -522,6 +523,11 @@ public sealed class UpdaterEngine
         }
         // Returns the combined path, not the full path; the caller gets it only after the check.
         return combined;
+    }
+
+    private sealed class InlineProgress<T>(Action<T> handler) : IProgress<T>
+    {
+        public void Report(T value) => handler(value);
     }
 
     private static void TryDeleteFile(string path)

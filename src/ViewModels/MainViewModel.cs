@@ -1062,8 +1062,8 @@ public sealed class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Negative ETAs are shown as 00:00, and the hours field is added only from one hour up; for
-    /// example, 75 seconds gives "01:15".
+    /// Negative ETAs are shown as 00:00, and the hours field is added only from one hour up and
+    /// counts whole days too; for example, 75 seconds gives "01:15" and 25 hours "25:00:00".
     /// </summary>
     private static string FormatEta(TimeSpan? eta)
     {
@@ -1075,7 +1075,7 @@ public sealed class MainViewModel : ObservableObject
             value = TimeSpan.Zero;
 
         if (value.TotalHours >= 1)
-            return value.ToString(@"hh\:mm\:ss");
+            return $@"{(int)value.TotalHours:00}:{value:mm\:ss}";
 
         return value.ToString(@"mm\:ss");
     }
