@@ -1,5 +1,3 @@
-using System.Net.Http;
-using System.Web;
 using CalraDex.Models;
 
 namespace CalraDex.Services;
