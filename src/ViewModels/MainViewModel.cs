@@ -339,10 +339,6 @@ public sealed class MainViewModel : ObservableObject
         VerifyCommand.RaiseCanExecuteChanged();
         SettingsCommand.RaiseCanExecuteChanged();
 
-        InstallDirectXCommand.RaiseCanExecuteChanged();
-        InstallVcRedistCommand.RaiseCanExecuteChanged();
-        InstallVc120RedistCommand.RaiseCanExecuteChanged();
-
         Raise(nameof(CanInstallDirectX));
         Raise(nameof(CanInstallVcRedist));
         Raise(nameof(CanInstallVc120Redist));
