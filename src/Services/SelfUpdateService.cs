@@ -418,9 +418,7 @@ public static class SelfUpdateService
         // ".." or stay rooted, as on another drive, do not.
         return !relative.StartsWith($"..{Path.DirectorySeparatorChar}", StringComparison.Ordinal)
             && !string.Equals(relative, "..", StringComparison.Ordinal)
-            && !Path.IsPathRooted(relative)
-            && !string.Equals(relative, ".", StringComparison.OrdinalIgnoreCase)
-            || string.Equals(relative, ".", StringComparison.OrdinalIgnoreCase);
+            && !Path.IsPathRooted(relative);
     }
 
     private static void AddNormalizedIfExists(HashSet<string> set, string? path)
